@@ -5,9 +5,6 @@ using AutoMate.Triggers.Runtime;
 
 namespace AutoMate.Triggers.Email.Binders
 {
-    /// <summary>
-    /// The trigger's saved settings and filters.
-    /// </summary>
     public class EmailBinder : TriggerBinder
     {
         public GetEmailProtocol ProtocolType { get; set; }
@@ -24,17 +21,8 @@ namespace AutoMate.Triggers.Email.Binders
 
         public void Save(EmailTriggerConstruct construct)
         {
-            construct.ID = TriggerId;
-            construct.ProtocolType = ProtocolType;
-            construct.EmailAddress = EmailAddress;
-            construct.Server = Server;
-            construct.Port = Port;
-            construct.UserName = UserName;
-            construct.Password = Password;
-            construct.CurrentFolder = CurrentFolder;
-            construct.ClientId = ClientId;
-            construct.ClientSecret = ClientSecret;
-            construct.Authority = Authority;
+            foreach (var property in typeof(EmailTriggerConstruct).GetProperties())
+                property.SetValue(construct, GetType().GetProperty(property.Name == "ID" ? "TriggerId" : property.Name).GetValue(this));
         }
     }
 }

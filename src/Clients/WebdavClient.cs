@@ -11,8 +11,8 @@ using MailKit.Security;
 namespace AutoMate.Triggers.Email.Clients
 {
     /// <summary>
-    /// Reads mail over IMAPs or POP3s. A POP3 session sees no mail that arrives after it logs in,
-    /// so POP3 logs in afresh for each read; IMAP keeps the connection made by Connect.
+    /// Reads IMAPs over the connection that Connect opens, and POP3s over a new one each time, since
+    /// a POP3 session sees no mail that arrives after it logs in.
     /// </summary>
     public class WebdavClient : IGetEmail
     {
@@ -27,31 +27,27 @@ namespace AutoMate.Triggers.Email.Clients
         public void Connect()
         {
             if (_emailConstruct.ProtocolType == GetEmailProtocol.POP3s)
-                using (var pop3Client = Open(new Pop3Client()))
-                    pop3Client.Disconnect(true);
+                Open(new Pop3Client()).Dispose();
             else
                 _imapClient = Open(new ImapClient());
         }
 
         public List<IDictionary<string, object>> GetAllMessages(List<EmailFilter> emailFilters)
         {
-            var messages = _emailConstruct.ProtocolType == GetEmailProtocol.POP3s ? ReadPop3() : ReadImap();
+            return Matching(_emailConstruct.ProtocolType == GetEmailProtocol.POP3s ? ReadPop3() : ReadImap(), emailFilters);
+        }
+
+        internal static List<IDictionary<string, object>> Matching(IEnumerable<IDictionary<string, object>> messages, List<EmailFilter> emailFilters)
+        {
             return messages.Where(message => emailFilters.All(filter => filter.Matches(message))).ToList();
         }
 
-        /// <summary>
-        /// The dictionary that the filters and EmailInstance read.
-        /// </summary>
         internal static IDictionary<string, object> ToMessage(string sequenceNumber, string internetMessageId, string subject, object from, object to, DateTime dateReceived)
         {
             return new Dictionary<string, object>
             {
-                {"SequenceNumber", sequenceNumber},
-                {"InternetMessageId", internetMessageId},
-                {"Subject", subject},
-                {"From", from.ToString()},
-                {"To", to.ToString()},
-                {"DateReceived", dateReceived}
+                {"SequenceNumber", sequenceNumber}, {"InternetMessageId", internetMessageId}, {"Subject", subject},
+                {"From", from.ToString()}, {"To", to.ToString()}, {"DateReceived", dateReceived}
             };
         }
 
@@ -62,32 +58,22 @@ namespace AutoMate.Triggers.Email.Clients
             return client;
         }
 
-        private List<IDictionary<string, object>> ReadImap()
+        private IEnumerable<IDictionary<string, object>> ReadImap()
         {
             var folder = _imapClient.GetFolder(_emailConstruct.CurrentFolder);
             folder.Open(FolderAccess.ReadOnly);
             return folder.Fetch(0, -1, MessageSummaryItems.UniqueId | MessageSummaryItems.Envelope | MessageSummaryItems.InternalDate)
-                .Select(item => ToMessage(item.UniqueId.ToString(), item.Envelope.MessageId, item.Envelope.Subject,
-                                          item.Envelope.From, item.Envelope.To, item.InternalDate.Value.LocalDateTime))
-                .ToList();
+                .Select(m => ToMessage(m.UniqueId.ToString(), m.Envelope.MessageId, m.Envelope.Subject, m.Envelope.From, m.Envelope.To, m.InternalDate.Value.LocalDateTime));
         }
 
-        private List<IDictionary<string, object>> ReadPop3()
+        private IEnumerable<IDictionary<string, object>> ReadPop3()
         {
-            var messages = new List<IDictionary<string, object>>();
             using (var pop3Client = Open(new Pop3Client()))
-            {
-                var uids = pop3Client.GetMessageUids();
-                for (var i = 0; i < uids.Count; i++)
+                return pop3Client.GetMessageUids().Select((uid, i) =>
                 {
-                    var message = pop3Client.GetMessage(i);
-                    messages.Add(ToMessage(uids[i], message.MessageId, message.Subject, message.From, message.To, message.Date.LocalDateTime));
-                }
-
-                pop3Client.Disconnect(true);
-            }
-
-            return messages;
+                    var m = pop3Client.GetMessage(i);
+                    return ToMessage(uid, m.MessageId, m.Subject, m.From, m.To, m.Date.LocalDateTime);
+                }).ToList();
         }
     }
 }

@@ -5,29 +5,20 @@ using System.Globalization;
 namespace AutoMate.Triggers.Email.Core
 {
     /// <summary>
-    /// One saved condition on a message. FieldName LastChecked compares DateReceived; any other
-    /// FieldName names a key of the message.
+    /// LastChecked compares DateReceived, in EmailInstance's format; Greater and Less compare dates,
+    /// Equals and Contains text, ignoring case.
     /// </summary>
     public class EmailFilter
     {
-        /// <summary>
-        /// The format in which EmailInstance writes the LastChecked value.
-        /// </summary>
-        public const string DATE_FORMAT = @"MM/dd/yyyy hh:mm:ss.fff tt";
-
         public string FieldName { get; set; }
         public string FieldValue { get; set; }
         public string Operator { get; set; }
 
-        /// <summary>
-        /// Greater and Less compare dates, Equals and Contains compare text ignoring case.
-        /// </summary>
         public bool Matches(IDictionary<string, object> message)
         {
             object value;
             message.TryGetValue(FieldName == "LastChecked" ? "DateReceived" : FieldName, out value);
-            var text = Convert.ToString(value, CultureInfo.InvariantCulture);
-
+            var text = Convert.ToString(value);
             switch (Operator)
             {
                 case "Greater":
@@ -43,9 +34,6 @@ namespace AutoMate.Triggers.Email.Core
             }
         }
 
-        private DateTime ParseDate()
-        {
-            return DateTime.ParseExact(FieldValue, DATE_FORMAT, CultureInfo.InvariantCulture);
-        }
+        private DateTime ParseDate() => DateTime.ParseExact(FieldValue, "MM/dd/yyyy hh:mm:ss.fff tt", CultureInfo.InvariantCulture);
     }
 }

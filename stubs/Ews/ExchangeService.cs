@@ -1,95 +1,64 @@
-// Stand-in for the EWS Managed API, which no registry here serves: only the members that the
-// plug-in calls. It asks Url for a folder's messages with a plain HTTP GET (?folder=NAME) and
-// reads a plain answer: one message a line, its fields separated by tabs.
+// Stand-in for the EWS Managed API: GET Url?folder=NAME answers a message a line, fields tab-separated.
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 using System.Net;
 using System.Text;
 
-namespace Microsoft.Exchange.WebServices.Data
+namespace Microsoft.Exchange.WebServices.Data;
+
+public class ExchangeCredentials
 {
-    public class ExchangeCredentials
-    {
-        internal ExchangeCredentials(string authorization)
-        {
-            Authorization = authorization;
-        }
+    internal string Authorization;
+}
 
-        internal string Authorization { get; }
+public class WebCredentials : ExchangeCredentials
+{
+    public WebCredentials(string user, string password)
+    {
+        Authorization = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(user + ":" + password));
     }
+}
 
-    public class WebCredentials : ExchangeCredentials
+public class OAuthCredentials : ExchangeCredentials
+{
+    public OAuthCredentials(string token) { Authorization = "Bearer " + token; }
+}
+
+public class ServiceRequestException : Exception
+{
+    public ServiceRequestException(string message) : base(message) { }
+}
+
+public class EmailMessage
+{
+    public string Id, InternetMessageId, Subject, From, To;
+    public DateTime DateTimeReceived;
+}
+
+public class ExchangeService
+{
+    public Uri Url { get; set; }
+    public ExchangeCredentials Credentials { get; set; }
+
+    /// <summary>Throws ServiceRequestException on an HTTP failure, as "(401) Unauthorized".</summary>
+    public List<EmailMessage> FindItems(string folderName)
     {
-        public WebCredentials(string userName, string password)
-            : base("Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(userName + ":" + password)))
+        using (var web = new WebClient { Encoding = Encoding.UTF8 })
         {
-        }
-    }
-
-    public class OAuthCredentials : ExchangeCredentials
-    {
-        public OAuthCredentials(string token) : base("Bearer " + token)
-        {
-        }
-    }
-
-    public class ServiceRequestException : Exception
-    {
-        public ServiceRequestException(string message, Exception innerException) : base(message, innerException)
-        {
-        }
-    }
-
-    public class EmailMessage
-    {
-        public string Id { get; set; }
-        public string InternetMessageId { get; set; }
-        public string Subject { get; set; }
-        public string From { get; set; }
-        public string To { get; set; }
-        public DateTime DateTimeReceived { get; set; }
-    }
-
-    public class ExchangeService
-    {
-        public Uri Url { get; set; }
-        public ExchangeCredentials Credentials { get; set; }
-
-        /// <summary>
-        /// The messages of a folder; an HTTP failure throws ServiceRequestException with its status,
-        /// as in "(401) Unauthorized".
-        /// </summary>
-        public List<EmailMessage> FindItems(string folderName)
-        {
-            string answer;
-            using (var web = new WebClient { Encoding = Encoding.UTF8 })
+            web.Headers[HttpRequestHeader.Authorization] = Credentials.Authorization;
+            web.QueryString["folder"] = folderName;
+            try
             {
-                web.Headers[HttpRequestHeader.Authorization] = Credentials.Authorization;
-                web.QueryString["folder"] = folderName;
-                try
-                {
-                    answer = web.DownloadString(Url);
-                }
-                catch (WebException ex)
-                {
-                    throw new ServiceRequestException("The request failed. " + ex.Message, ex);
-                }
+                return web.DownloadString(Url).Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries)
+                    .Select(line => line.Split('\t'))
+                    .Select(f => new EmailMessage { Id = f[0], InternetMessageId = f[1], Subject = f[2], From = f[3], To = f[4], DateTimeReceived = DateTime.Parse(f[5]) })
+                    .ToList();
             }
-
-            return answer.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries)
-                .Select(line => line.Split('\t'))
-                .Select(fields => new EmailMessage
-                {
-                    Id = fields[0],
-                    InternetMessageId = fields[1],
-                    Subject = fields[2],
-                    From = fields[3],
-                    To = fields[4],
-                    DateTimeReceived = DateTime.Parse(fields[5], CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind)
-                })
-                .ToList();
+            catch (WebException ex)
+            {
+                throw new ServiceRequestException("The request failed. " + ex.Message);
+            }
         }
     }
 }
