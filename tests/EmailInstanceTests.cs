@@ -84,7 +84,7 @@ public class EmailInstanceTests
             Port = protocol == GetEmailProtocol.POP3s ? 995 : 993, EmailFilters = { new EmailFilter { FieldName = "Subject", FieldValue = "invoice", Operator = "Contains" } }
         };
         instance.Logged += _logged.Add;
-        instance.Fired += _fired.Add;
+        instance.Fired += p => { lock (_fired) _fired.Add(p); };
         instance.RaiseInitialized();
         // Mail delivered next is received after the start, at IMAP's one-second resolution.
         Thread.Sleep(1100);
