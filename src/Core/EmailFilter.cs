@@ -1,11 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using AutoMate.Triggers.Email.Runtime.Instances;
 
 namespace AutoMate.Triggers.Email.Core
 {
     /// <summary>
-    /// LastChecked compares DateReceived, in EmailInstance's format; Greater and Less compare dates,
+    /// LastChecked compares DateReceived, in EmailInstance's DATE_FORMAT; Greater and Less compare dates,
     /// Equals and Contains text, ignoring case.
     /// </summary>
     public class EmailFilter
@@ -34,6 +35,6 @@ namespace AutoMate.Triggers.Email.Core
             }
         }
 
-        private DateTime ParseDate() => DateTime.ParseExact(FieldValue, "MM/dd/yyyy hh:mm:ss.fff tt", CultureInfo.InvariantCulture);
+        private DateTime ParseDate() => DateTime.ParseExact(FieldValue, EmailInstance.DATE_FORMAT, CultureInfo.InvariantCulture);
     }
 }
