@@ -109,6 +109,7 @@ public class EmailInstanceTests
     {
         var id = instance.Binder.TriggerId;
         WaitFor(() => status.Equals(Registry.CurrentUser.OpenSubKey(@"Software\Automate\Automate 2022\Triggers\EmailTrigger")?.GetValue(id)));
-        Assert.Contains(new EventLog("Application").Entries.Cast<EventLogEntry>(), e => e.Message.Contains(id) && e.Message.Contains(logged));
+        // The registry value is set just before the event log entry is written.
+        WaitFor(() => EventLog.Exists("Application") && new EventLog("Application").Entries.Cast<EventLogEntry>().Any(e => e.Message.Contains(id) && e.Message.Contains(logged)));
     }
 }
