@@ -39,7 +39,7 @@ public class EmailInstanceTests
         AssertRecorded(imap, "Successfully started", "Successfully started monitoring");
 
         Thread.Sleep(1100);
-        id = Deliver(Maildir + "/alice/new", "invoice 2");
+        id = Deliver(Maildir + "/alice/new", "invoice 2", withId: false);
         imap.RaisePoll();
         WaitFor(() => _fired.Count == 3 && id.Equals(_fired[2]["MessageID"]));
     }
@@ -91,11 +91,11 @@ public class EmailInstanceTests
         return instance;
     }
 
-    private static string Deliver(string folder, string subject)
+    private static string Deliver(string folder, string subject, bool withId = true)
     {
         var id = Guid.NewGuid() + "@localhost";
-        File.WriteAllText(Path.Combine(folder, id + ".eml"), $"Message-ID: <{id}>\nDate: {DateTimeOffset.Now:r}\nSubject: {subject}\n\n");
-        return id;
+        File.WriteAllText(Path.Combine(folder, id + ".eml"), (withId ? $"Message-ID: <{id}>\n" : "") + $"Date: {DateTimeOffset.Now:r}\nSubject: {subject}\n\n");
+        return withId ? id : "";
     }
 
     private static void WaitFor(Func<bool> condition)

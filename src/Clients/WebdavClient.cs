@@ -46,7 +46,7 @@ namespace AutoMate.Triggers.Email.Clients
         {
             return new Dictionary<string, object>
             {
-                {"SequenceNumber", sequenceNumber}, {"InternetMessageId", internetMessageId}, {"Subject", subject},
+                {"SequenceNumber", sequenceNumber}, {"InternetMessageId", internetMessageId ?? string.Empty}, {"Subject", subject},
                 {"From", from.ToString()}, {"To", to.ToString()}, {"DateReceived", dateReceived}
             };
         }
